@@ -1,0 +1,8 @@
+namespace Keysight.FrontPanel
+{
+    public enum FirmwareDownloadPhase
+    {
+        DownloadPhase_Erasing,
+        DownloadPhase_Uploading
+    }
+}
