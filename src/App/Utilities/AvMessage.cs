@@ -263,11 +263,11 @@ namespace Agilent.SA.Utility
         {
             if (_doNotShowAgainChkBox.Checked)
             {
-                RegHelper.SetKeyValue(RegistryKeys.Root, "ShowAvMessage", 0, "", false);
+                RegHelper.SetKeyValue(RegistryKeys.LlsaConfigK, "ShowAvMessage", 0);
             }
             else
             {
-                RegHelper.SetKeyValue(RegistryKeys.Root, "ShowAvMessage", 1, "", false);
+                RegHelper.SetKeyValue(RegistryKeys.LlsaConfigK, "ShowAvMessage", 1);
             }
         }
 

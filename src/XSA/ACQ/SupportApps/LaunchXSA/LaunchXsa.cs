@@ -310,9 +310,9 @@ namespace Agilent.SA.Utility
             _launcherUtils.DebugStatusEvent += OnLaunchUtilLogEvent;
             _launcherUtils.StatusTextEvent += OnLaunchUtilStatusTextEvent;
 
-            if (System.ServiceProcess.ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals("XSeriesService")))
+            try
             {
-                try
+                if (System.ServiceProcess.ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals("XSeriesService")))
                 {
                     ServiceController serviceControllerLegacy = new ServiceController("XSeriesService");
                     if (serviceControllerLegacy.Status == ServiceControllerStatus.Running && serviceControllerLegacy.Status == ServiceControllerStatus.Running)
@@ -322,10 +322,10 @@ namespace Agilent.SA.Utility
                         serviceControllerLegacy.WaitForStatus(ServiceControllerStatus.Running);
                     }
                 }
-                catch (Exception)
-                {
-                    //sometines the service will throw an exception due to service stop before the launch
-                }
+            }
+            catch (Exception)
+            {
+                //sometines the service will throw an exception due to service stop before the launch
             }
 
             bool launchXSA = true;
