@@ -84,7 +84,10 @@ namespace Agilent.SA.Utils
                 try
                 {
                     running.Kill();
-                    running.WaitForExit(XsaTimeoutSeconds * 1000);
+                    // Mono cannot wait for a process it did not start: look until the lock's owner is gone
+                    DateTime timeout = DateTime.Now.AddSeconds(XsaTimeoutSeconds);
+                    while (SingleApplication.GetOwner(XsaExe, name) != null && DateTime.Now < timeout)
+                        Thread.Sleep(100);
                 }
                 catch (Exception ex)
                 {

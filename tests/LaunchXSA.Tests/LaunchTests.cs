@@ -12,7 +12,7 @@ namespace LaunchXSA.Tests
         {
             using (LauncherRun run = new LauncherRun())
             {
-                run.Configure("N9020B", false, "SA:true", "IQ:true", "BASIC:false");
+                run.ConfigureProcesses("SA:true", "IQ:true", "BASIC:false");
 
                 Assert.Equal(0, run.Launch("/n", "/t:100:100:1"));
 

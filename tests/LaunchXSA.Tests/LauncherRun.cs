@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace LaunchXSA.Tests
 {
@@ -39,16 +40,37 @@ namespace LaunchXSA.Tests
         }
 
         /// <summary>
-        /// Writes the stand-in's instrument configuration; each process is "name:startup".
+        /// The front panel stand-in's state file.
         /// </summary>
-        public void Configure(string modelNumber, bool allowMultiInstance, params string[] processes)
+        public string PanelStateFile
         {
-            string processElements = string.Concat(processes.Select(p => p.Split(':')).Select(p =>
-                $"<Process Name=\"{p[0]}\" DisplayName=\"{p[0]} Application\" PhysicsImpl=\"XSeries\" Enabled=\"true\" Startup=\"{p[1]}\" />"));
-            File.WriteAllText(Path.Combine(InstallFolder, "xSAConfiguration.xml"),
-                $"<xSAConfiguration><ModelNumber>{modelNumber}</ModelNumber><ModelDescription>Test Analyzer</ModelDescription>" +
-                $"<AllowMultiInstance>{allowMultiInstance.ToString().ToLower()}</AllowMultiInstance><UiType>WinForms</UiType>" +
-                $"<SassiFrontPanel>false</SassiFrontPanel><ProcessConfigurations>{processElements}</ProcessConfigurations></xSAConfiguration>");
+            get { return Path.Combine(Temp, "sassifp.state"); }
+        }
+
+        /// <summary>
+        /// Sets one element of the stand-in's instrument configuration.
+        /// </summary>
+        public void Configure(string element, string value)
+        {
+            EditConfiguration(root => root.Element(element).Value = value);
+        }
+
+        /// <summary>
+        /// Replaces the process configurations; each is "name:startup".
+        /// </summary>
+        public void ConfigureProcesses(params string[] processes)
+        {
+            EditConfiguration(root => root.Element("ProcessConfigurations").ReplaceNodes(processes.Select(p => p.Split(':')).Select(p =>
+                new XElement("Process", new XAttribute("Name", p[0]), new XAttribute("DisplayName", p[0] + " Application"),
+                    new XAttribute("PhysicsImpl", "XSeries"), new XAttribute("Enabled", "true"), new XAttribute("Startup", p[1])))));
+        }
+
+        private void EditConfiguration(Action<XElement> edit)
+        {
+            string file = Path.Combine(InstallFolder, "xSAConfiguration.xml");
+            XDocument configuration = XDocument.Load(file);
+            edit(configuration.Root);
+            configuration.Save(file);
         }
 
         /// <summary>

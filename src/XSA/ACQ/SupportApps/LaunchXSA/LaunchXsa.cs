@@ -672,7 +672,7 @@ namespace Agilent.SA.Utility
             if (LauncherUtils.IsSassiFp())
             {
                 //check if the sassifp dll  exist in Applications folder
-                if (File.Exists(Environment.CurrentDirectory + "\\" + _fpDll))
+                if (File.Exists(Path.Combine(Environment.CurrentDirectory, _fpDll)))
                 {
                     if (_statusForm != null)
                         _statusForm.SetStatusText("Checking for front panel firmware updates ...");
@@ -1178,7 +1178,7 @@ namespace Agilent.SA.Utility
         {
             string path = System.Environment.CurrentDirectory;
             string fpFwPath = System.Environment.CurrentDirectory;
-            string appFP = System.IO.Path.Combine(path, @"..\FrontPanel\");
+            string appFP = System.IO.Path.Combine(path, "..", "FrontPanel");
             string[] fileNames = null;
             try
             {
