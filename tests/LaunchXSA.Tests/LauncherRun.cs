@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 
 namespace LaunchXSA.Tests
@@ -74,7 +76,17 @@ namespace LaunchXSA.Tests
         }
 
         /// <summary>
-        /// Runs LaunchXSA.exe with <paramref name="args"/> until it ends; returns its exit code.
+        /// Windows to answer while LaunchXSA runs: title -> the keys xdotool types into it once it shows.
+        /// </summary>
+        public Dictionary<string, string> Answers { get; } = new Dictionary<string, string>();
+
+        /// <summary>
+        /// The titles of the windows of <see cref="Answers"/> that showed during the last launch.
+        /// </summary>
+        public List<string> WindowsShown { get; } = new List<string>();
+
+        /// <summary>
+        /// Runs LaunchXSA.exe with <paramref name="args"/> until it ends, answering windows as it goes; returns its exit code.
         /// </summary>
         public int Launch(params string[] args)
         {
@@ -84,14 +96,41 @@ namespace LaunchXSA.Tests
             startInfo.EnvironmentVariables["HOME"] = Home;
             startInfo.EnvironmentVariables["TMPDIR"] = Temp;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            WindowsShown.Clear();
             using (Process launcher = Process.Start(startInfo))
             {
-                if (!launcher.WaitForExit(180000))
+                DateTime timeout = DateTime.Now.AddMinutes(3);
+                while (!launcher.WaitForExit(250))
                 {
-                    launcher.Kill();
-                    throw new TimeoutException("LaunchXSA.exe did not end");
+                    if (DateTime.Now > timeout)
+                    {
+                        launcher.Kill();
+                        throw new TimeoutException("LaunchXSA.exe did not end");
+                    }
+                    foreach (KeyValuePair<string, string> answer in Answers.Where(a => !WindowsShown.Contains(a.Key)))
+                    {
+                        string window = Xdotool($"search --onlyvisible --name \"{answer.Key}\"").Split('\n')[0].Trim();
+                        if (window.Length == 0)
+                            continue;
+                        WindowsShown.Add(answer.Key);
+                        Thread.Sleep(1000);
+                        Xdotool($"windowfocus --sync {window} key --delay 300 {answer.Value}");
+                    }
                 }
                 return launcher.ExitCode;
+            }
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("xdotool", arguments);
+            startInfo.UseShellExecute = false;
+            startInfo.RedirectStandardOutput = true;
+            using (Process xdotool = Process.Start(startInfo))
+            {
+                string output = xdotool.StandardOutput.ReadToEnd();
+                xdotool.WaitForExit();
+                return output;
             }
         }
 

@@ -110,7 +110,7 @@ namespace Agilent.SA.Utility
 
                     Label howToCheckBoxLabel = new Label();
                     _tableLayoutPanel.Controls.Add(howToCheckBoxLabel);
-                    howToCheckBoxLabel.Text = Resources.Av_HowToCheckBoxForWinForm;
+                    howToCheckBoxLabel.Text = string.Format(Resources.Av_HowToCheckBoxForWinForm, appName);
                     howToCheckBoxLabel.Width = _tableLayoutPanel.ClientSize.Width;
                     howToCheckBoxLabel.TextAlign = ContentAlignment.TopLeft;
 
