@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xsa.InstConfiguration;
@@ -212,18 +213,25 @@ namespace Agilent.SA.SystemInternal
             return Path.Combine(folder, string.IsNullOrEmpty(key) ? exeName + ".lock" : string.Format("{0}.{1}.lock", exeName, key));
         }
 
-        /// <returns>the owner's process id; 0 when there is no lock; -1 while its owner is still writing it</returns>
+        /// <returns>the owner's process id; 0 when there is no lock; -1 when its owner does not finish writing it</returns>
         private static int ReadOwner(string lockFile)
         {
-            try
+            for (int attempt = 0; attempt < 50; attempt++)
             {
-                int owner;
-                return int.TryParse(File.ReadAllText(lockFile), out owner) ? owner : -1;
+                try
+                {
+                    int owner;
+                    if (int.TryParse(File.ReadAllText(lockFile), out owner))
+                        return owner;
+                }
+                catch (IOException)
+                {
+                    if (!File.Exists(lockFile))
+                        return 0;
+                }
+                Thread.Sleep(10);
             }
-            catch (IOException)
-            {
-                return File.Exists(lockFile) ? -1 : 0;
-            }
+            return -1;
         }
 
         private static bool IsAlive(int processId)

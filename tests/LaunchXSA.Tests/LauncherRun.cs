@@ -6,6 +6,9 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 
+// runs of LaunchXSA look at the machine's processes and share one display: one test at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LaunchXSA.Tests
 {
     /// <summary>
@@ -50,6 +53,22 @@ namespace LaunchXSA.Tests
         }
 
         /// <summary>
+        /// Writes InstalledConfig.xml with the installed physics implementation.
+        /// </summary>
+        public void Install(string physicsImplementation)
+        {
+            File.WriteAllText(Path.Combine(InstallFolder, "InstalledConfig.xml"), $"<InstalledConfig><PhysicsImpl>{physicsImplementation}</PhysicsImpl></InstalledConfig>");
+        }
+
+        /// <summary>
+        /// Has this test process hold the single-instance lock of LaunchXSA.exe and <paramref name="key"/>, as another launcher would.
+        /// </summary>
+        public void HoldLauncherLock(string key)
+        {
+            File.WriteAllText(Path.Combine(Temp, key == null ? "LaunchXSA.exe.lock" : $"LaunchXSA.exe.{key}.lock"), Process.GetCurrentProcess().Id.ToString());
+        }
+
+        /// <summary>
         /// Sets one element of the stand-in's instrument configuration.
         /// </summary>
         public void Configure(string element, string value)
@@ -58,13 +77,13 @@ namespace LaunchXSA.Tests
         }
 
         /// <summary>
-        /// Replaces the process configurations; each is "name:startup".
+        /// Replaces the process configurations; each is "name:startup[:physics implementation]".
         /// </summary>
         public void ConfigureProcesses(params string[] processes)
         {
             EditConfiguration(root => root.Element("ProcessConfigurations").ReplaceNodes(processes.Select(p => p.Split(':')).Select(p =>
                 new XElement("Process", new XAttribute("Name", p[0]), new XAttribute("DisplayName", p[0] + " Application"),
-                    new XAttribute("PhysicsImpl", "XSeries"), new XAttribute("Enabled", "true"), new XAttribute("Startup", p[1])))));
+                    new XAttribute("PhysicsImpl", p.Length > 2 ? p[2] : "XSeries"), new XAttribute("Enabled", "true"), new XAttribute("Startup", p[1])))));
         }
 
         private void EditConfiguration(Action<XElement> edit)
@@ -76,7 +95,7 @@ namespace LaunchXSA.Tests
         }
 
         /// <summary>
-        /// Windows to answer while LaunchXSA runs: title -> the keys xdotool types into it once it shows.
+        /// Windows to answer while LaunchXSA runs: title -> the keys xdotool types into it once it shows (null: none).
         /// </summary>
         public Dictionary<string, string> Answers { get; } = new Dictionary<string, string>();
 
@@ -114,7 +133,8 @@ namespace LaunchXSA.Tests
                             continue;
                         WindowsShown.Add(answer.Key);
                         Thread.Sleep(1000);
-                        Xdotool($"windowfocus --sync {window} key --delay 300 {answer.Value}");
+                        if (answer.Value != null)
+                            Xdotool($"windowfocus --sync {window} key --delay 300 {answer.Value}");
                     }
                 }
                 return launcher.ExitCode;
@@ -147,10 +167,20 @@ namespace LaunchXSA.Tests
                 Process owner = Process.GetProcessById(int.Parse(File.ReadAllText(lockFile)));
                 return owner.HasExited ? null : owner;
             }
-            catch (ArgumentException)
+            catch (Exception ex) when (ex is ArgumentException || ex is FormatException)
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The lock's live owner, once it shows within ten seconds; for runs that do not wait for the xSA they start.
+        /// </summary>
+        public Process WaitForLockOwner(string exeName, string key)
+        {
+            for (int i = 0; i < 40 && LockOwner(exeName, key) == null; i++)
+                Thread.Sleep(250);
+            return LockOwner(exeName, key);
         }
 
         /// <summary>

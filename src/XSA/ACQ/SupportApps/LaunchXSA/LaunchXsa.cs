@@ -272,7 +272,11 @@ namespace Agilent.SA.Utility
 
                 return;
             }
-            else if (_launcherArgs.ShowUsage) return;
+            else if (_launcherArgs.ShowUsage)
+            {
+                ShowUsage();
+                return;
+            }
 
             doAppConfig = _launcherArgs.DoAppConfig;
             doAvMessage = _launcherArgs.DoAvMessage;
@@ -803,7 +807,7 @@ namespace Agilent.SA.Utility
             }
 
             //if any of the processes marked Startup = True are not running, launch them
-            _launcherUtils.RunMultipleSA(_launcherArgs, processConfigList);
+            _xsaLaunched = _launcherUtils.RunMultipleSA(_launcherArgs, processConfigList);
         }   // CheckRequirementsAndLaunch()
 
 
