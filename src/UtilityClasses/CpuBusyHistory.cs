@@ -198,6 +198,7 @@ namespace Agilent.SA.Utility
             {
                 this._cumulativeCpuBusy = 0;
                 this._cpuBusyHistory.Clear();
+                this._maxCpuBusyValid = false;
             }
         }
 

@@ -30,6 +30,8 @@ namespace LaunchXSA.Tests
                 File.Copy(file, Path.Combine(InstallFolder, Path.GetFileName(file)));
         }
 
+        private string[] _windowsBefore = new string[0];
+
         public string Root { get; }
         public string InstallFolder { get; }
         public string Home { get; }
@@ -109,14 +111,8 @@ namespace LaunchXSA.Tests
         /// </summary>
         public int Launch(params string[] args)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "LaunchXSA.exe " + string.Join(" ", args));
-            startInfo.UseShellExecute = false;
-            startInfo.WorkingDirectory = InstallFolder;
-            startInfo.EnvironmentVariables["HOME"] = Home;
-            startInfo.EnvironmentVariables["TMPDIR"] = Temp;
-            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             WindowsShown.Clear();
-            using (Process launcher = Process.Start(startInfo))
+            using (Process launcher = Start(args))
             {
                 DateTime timeout = DateTime.Now.AddMinutes(3);
                 while (!launcher.WaitForExit(250))
@@ -128,17 +124,71 @@ namespace LaunchXSA.Tests
                     }
                     foreach (KeyValuePair<string, string> answer in Answers.Where(a => !WindowsShown.Contains(a.Key)))
                     {
-                        string window = Xdotool($"search --onlyvisible --name \"{answer.Key}\"").Split('\n')[0].Trim();
-                        if (window.Length == 0)
+                        string window = Window(answer.Key);
+                        if (window == null)
                             continue;
                         WindowsShown.Add(answer.Key);
                         Thread.Sleep(1000);
                         if (answer.Value != null)
-                            Xdotool($"windowfocus --sync {window} key --delay 300 {answer.Value}");
+                            SendKeys(window, answer.Value);
                     }
                 }
                 return launcher.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// Starts LaunchXSA.exe with <paramref name="args"/>.
+        /// </summary>
+        public Process Start(params string[] args)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "LaunchXSA.exe " + string.Join(" ", args));
+            startInfo.UseShellExecute = false;
+            startInfo.WorkingDirectory = InstallFolder;
+            startInfo.EnvironmentVariables["HOME"] = Home;
+            startInfo.EnvironmentVariables["TMPDIR"] = Temp;
+            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            _windowsBefore = Xdotool("search --onlyvisible --name .").Split('\n');
+            return Process.Start(startInfo);
+        }
+
+        /// <summary>
+        /// The visible window whose title matches <paramref name="title"/>, once it shows within twenty seconds; null when it does not.
+        /// </summary>
+        public string FindWindow(string title)
+        {
+            for (int i = 0; i < 80; i++)
+            {
+                string window = Window(title);
+                Thread.Sleep(250);
+                if (window != null)
+                    return window;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A visible window whose title matches <paramref name="title"/> that was not there before the last start, or null.
+        /// </summary>
+        private string Window(string title)
+        {
+            return Xdotool($"search --onlyvisible --name \"{title}\"").Split('\n').Select(w => w.Trim())
+                .FirstOrDefault(w => w.Length > 0 && !_windowsBefore.Contains(w));
+        }
+
+        /// <summary>
+        /// Types <paramref name="keys"/> into the window and gives it half a second to take them.
+        /// </summary>
+        public static void SendKeys(string window, string keys)
+        {
+            Xdotool($"windowfocus --sync {window} key --delay 300 {keys}");
+            Thread.Sleep(500);
+        }
+
+        public static int WindowHeight(string window)
+        {
+            string geometry = Xdotool("getwindowgeometry " + window).Split('\n').Single(l => l.Contains("Geometry:"));
+            return int.Parse(geometry.Substring(geometry.IndexOf('x') + 1).Trim());
         }
 
         private static string Xdotool(string arguments)
@@ -212,6 +262,24 @@ namespace LaunchXSA.Tests
             {
                 // a process still writes there
             }
+        }
+    }
+
+    /// <summary>
+    /// Keeps one core of the machine busy until disposed.
+    /// </summary>
+    public sealed class BusyCore : IDisposable
+    {
+        private volatile bool _stop;
+
+        public BusyCore()
+        {
+            new Thread(() => { while (!_stop) { } }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            _stop = true;
         }
     }
 }

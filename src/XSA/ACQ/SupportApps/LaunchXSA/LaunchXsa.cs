@@ -604,6 +604,15 @@ namespace Agilent.SA.Utility
             int delay = 2 - _cpuBusyTracker.CpuHistorySeconds;
             if (delay > 0) Thread.Sleep(delay * 1000);
 
+            if (_cpuBusyTracker.CpuHistorySeconds < 0)
+            {   // no CPU load can be read: wait for services instead, and offer to fix the performance counters
+                int waitSeconds = (int)(MaxCpuWaitMinutes * 60);
+                if (_statusForm != null)
+                    _statusForm.SetWarning(string.Format("Cannot access Microsoft performance counter '% Processor Time', instead waiting {0} seconds for services to finish starting", waitSeconds), "Fix Counters", FixPerformanceCounters);
+                Thread.Sleep(waitSeconds * 1000);
+                _fixActionComplete.WaitOne();
+            }
+
             int avgCpu = 0;
             int maxCpu = 0;
             List<int> avgCpuHistory = new List<int>();
