@@ -55,6 +55,24 @@ namespace LaunchXSA.Tests
         }
 
         /// <summary>
+        /// A value of the run's user registry, as Mono keeps it under $HOME/.mono/registry; string arrays joined by commas; null when it is not there.
+        /// </summary>
+        public string RegistryValue(string key, string name)
+        {
+            string values = RegistryFile(key);
+            XElement value = File.Exists(values) ? XDocument.Load(values).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name) : null;
+            return value == null ? null : value.Elements("string").Any() ? string.Join(",", value.Elements("string").Select(e => e.Value)) : value.Value;
+        }
+
+        /// <summary>
+        /// The file in which Mono keeps the values of <paramref name="key"/>.
+        /// </summary>
+        public string RegistryFile(string key)
+        {
+            return Path.Combine(Home, ".mono", "registry", "CurrentUser", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+        }
+
+        /// <summary>
         /// Writes InstalledConfig.xml with the installed physics implementation.
         /// </summary>
         public void Install(string physicsImplementation)
