@@ -20,7 +20,7 @@ namespace LaunchXSA.Tests
             {
                 string form = run.FindWindow("^LaunchXSA$");
                 Assert.NotNull(form);
-                LauncherRun.SendKeys(form, "1");
+                LauncherRun.SendKeys(form, "5 1");
                 int allBars = LauncherRun.WindowHeight(form);
 
                 LauncherRun.SendKeys(form, "5");
