@@ -36,15 +36,21 @@ namespace LaunchXSA.Tests
             using (LauncherRun run = new LauncherRun())
             using (Process configureApplications = otherLauncher ? null : Process.Start("bash", "-c \"exec -a ConfigureApplications.exe sleep 120\""))
             {
-                if (otherLauncher)
-                    run.HoldLauncherLock(null);
-                run.Answers["Signal Analyzer Launcher"] = "Return";
+                try
+                {
+                    if (otherLauncher)
+                        run.HoldLauncherLock(null);
+                    run.Answers["Signal Analyzer Launcher"] = "Return";
 
-                Assert.Equal(0, run.Launch("/n", "/t:100:100:1"));
-                Assert.Contains("Signal Analyzer Launcher", run.WindowsShown);
-                Assert.Contains(otherLauncher ? "An instance of LaunchXSA.exe is already running" : "An instance of ConfigureApplications.exe is already running", run.Log);
-                Assert.Null(run.LockOwner("Agilent.SA.xSA.exe", "SA"));
-                configureApplications?.Kill();
+                    Assert.Equal(0, run.Launch("/n", "/t:100:100:1"));
+                    Assert.Contains("Signal Analyzer Launcher", run.WindowsShown);
+                    Assert.Contains(otherLauncher ? "An instance of LaunchXSA.exe is already running" : "An instance of ConfigureApplications.exe is already running", run.Log);
+                    Assert.Null(run.LockOwner("Agilent.SA.xSA.exe", "SA"));
+                }
+                finally
+                {
+                    configureApplications?.Kill();
+                }
             }
         }
 

@@ -130,44 +130,45 @@ namespace LaunchXSA.Tests
         public int Launch(params string[] args)
         {
             WindowsShown.Clear();
-            using (Process launcher = Start(args))
+            string exitCode = Start(args);
+            DateTime timeout = DateTime.Now.AddMinutes(3);
+            while (!File.Exists(exitCode) || File.ReadAllText(exitCode).Trim().Length == 0)
             {
-                DateTime timeout = DateTime.Now.AddMinutes(3);
-                while (!launcher.WaitForExit(250))
+                if (DateTime.Now > timeout)
+                    throw new TimeoutException("LaunchXSA.exe did not end");
+                Thread.Sleep(250);
+                foreach (KeyValuePair<string, string> answer in Answers.Where(a => !WindowsShown.Contains(a.Key)))
                 {
-                    if (DateTime.Now > timeout)
-                    {
-                        launcher.Kill();
-                        throw new TimeoutException("LaunchXSA.exe did not end");
-                    }
-                    foreach (KeyValuePair<string, string> answer in Answers.Where(a => !WindowsShown.Contains(a.Key)))
-                    {
-                        string window = Window(answer.Key);
-                        if (window == null)
-                            continue;
-                        WindowsShown.Add(answer.Key);
-                        Thread.Sleep(1000);
-                        if (answer.Value != null)
-                            SendKeys(window, answer.Value);
-                    }
+                    string window = Window(answer.Key);
+                    if (window == null)
+                        continue;
+                    WindowsShown.Add(answer.Key);
+                    Thread.Sleep(1000);
+                    if (answer.Value != null)
+                        SendKeys(window, answer.Value);
                 }
-                return launcher.ExitCode;
             }
+            return int.Parse(File.ReadAllText(exitCode));
         }
 
         /// <summary>
-        /// Starts LaunchXSA.exe with <paramref name="args"/>.
+        /// Starts LaunchXSA.exe with <paramref name="args"/>, by its full path, so that <see cref="Dispose"/> finds what the run
+        /// leaves running. Mono's Process was seen to miss the end of a child now and then: a shell writes the exit code to a file.
         /// </summary>
-        public Process Start(params string[] args)
+        /// <returns>the file that receives LaunchXSA's exit code</returns>
+        public string Start(params string[] args)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "LaunchXSA.exe " + string.Join(" ", args));
+            string exitCode = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".exitcode");
+            string command = string.Join(" ", new[] { "mono", Path.Combine(InstallFolder, "LaunchXSA.exe") }.Concat(args).Select(a => $"'{a}'"));
+            ProcessStartInfo startInfo = new ProcessStartInfo("bash", $"-c \"{command}; echo $? > '{exitCode}'\"");
             startInfo.UseShellExecute = false;
             startInfo.WorkingDirectory = InstallFolder;
             startInfo.EnvironmentVariables["HOME"] = Home;
             startInfo.EnvironmentVariables["TMPDIR"] = Temp;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             _windowsBefore = Xdotool("search --onlyvisible --name .").Split('\n');
-            return Process.Start(startInfo);
+            Process.Start(startInfo).Dispose();
+            return exitCode;
         }
 
         /// <summary>
@@ -216,9 +217,7 @@ namespace LaunchXSA.Tests
             startInfo.RedirectStandardOutput = true;
             using (Process xdotool = Process.Start(startInfo))
             {
-                string output = xdotool.StandardOutput.ReadToEnd();
-                xdotool.WaitForExit();
-                return output;
+                return xdotool.StandardOutput.ReadToEnd();
             }
         }
 
@@ -259,19 +258,13 @@ namespace LaunchXSA.Tests
             return File.ReadAllText($"/proc/{process.Id}/cmdline").Replace('\0', ' ').Trim();
         }
 
+        /// <summary>
+        /// Ends what the run leaves running (LaunchXSA, the xSA it started), then removes its folders.
+        /// </summary>
         public void Dispose()
         {
-            foreach (string lockFile in Directory.GetFiles(Temp, "Agilent.SA.xSA.exe*.lock"))
-            {
-                try
-                {
-                    Process.GetProcessById(int.Parse(File.ReadAllText(lockFile))).Kill();
-                }
-                catch (Exception)
-                {
-                    // already ended
-                }
-            }
+            using (Process pkill = Process.Start("pkill", $"-KILL -f {InstallFolder}/"))
+                pkill.WaitForExit(5000);
             try
             {
                 Directory.Delete(Root, true);

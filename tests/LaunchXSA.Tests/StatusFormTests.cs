@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using Agilent.SA.Utility;
@@ -16,8 +15,8 @@ namespace LaunchXSA.Tests
         {
             using (LauncherRun run = new LauncherRun())
             using (new BusyCore())
-            using (Process launcher = run.Start("/n", "/cpu:All", "/t:2:2:4"))
             {
+                run.Start("/n", "/cpu:All", "/t:2:2:4");
                 string form = run.FindWindow("^LaunchXSA$");
                 Assert.NotNull(form);
                 LauncherRun.SendKeys(form, "5 1");
@@ -32,7 +31,6 @@ namespace LaunchXSA.Tests
                 Assert.Equal(allBars, LauncherRun.WindowHeight(form));
                 LauncherRun.SendKeys(form, "h");
                 Assert.NotNull(run.FindWindow("LaunchXSA Display Commands"));
-                launcher.Kill();
             }
         }
 
