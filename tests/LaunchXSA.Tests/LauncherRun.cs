@@ -13,7 +13,7 @@ namespace LaunchXSA.Tests
 {
     /// <summary>
     /// One run of LaunchXSA.exe as a user starts it: a copy of the build output as its install folder,
-    /// its own HOME and TMPDIR, under Mono. Ends the xSA processes it leaves behind when disposed.
+    /// its own HOME and TMPDIR, under Mono. Ends what it leaves running (LaunchXSA, xSA) when disposed.
     /// </summary>
     public sealed class LauncherRun : IDisposable
     {
@@ -85,7 +85,7 @@ namespace LaunchXSA.Tests
         /// </summary>
         public void HoldLauncherLock(string key)
         {
-            File.WriteAllText(Path.Combine(Temp, key == null ? "LaunchXSA.exe.lock" : $"LaunchXSA.exe.{key}.lock"), Process.GetCurrentProcess().Id.ToString());
+            File.WriteAllText(LockFile("LaunchXSA.exe", key), Process.GetCurrentProcess().Id.ToString());
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace LaunchXSA.Tests
         /// </summary>
         public Process LockOwner(string exeName, string key)
         {
-            string lockFile = Path.Combine(Temp, key == null ? exeName + ".lock" : $"{exeName}.{key}.lock");
+            string lockFile = LockFile(exeName, key);
             if (!File.Exists(lockFile))
                 return null;
             try
@@ -238,6 +238,14 @@ namespace LaunchXSA.Tests
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The single-instance lock file of <paramref name="exeName"/> and <paramref name="key"/> in the run's temp folder.
+        /// </summary>
+        private string LockFile(string exeName, string key)
+        {
+            return Path.Combine(Temp, key == null ? exeName + ".lock" : $"{exeName}.{key}.lock");
         }
 
         /// <summary>
