@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -56,24 +57,39 @@ namespace LaunchXSA.Tests
         }
 
         [Fact]
-        public void ImageMarkerIsDeletedInsteadOfBackingUpTheLicenses()
+        public void LicenseBackupIsSkippedForAnImageMarkerAndKeptWhenUpToDate()
         {
             using (LauncherRun run = new LauncherRun())
             {
                 run.Configure("ModelNumber", "E6640A");
                 string marker = Path.Combine(run.InstallFolder, @"C:\Temp\ImageMarker.txt");
+                string licensing = Path.Combine(run.InstallFolder, @"C:\Program Files\Agilent\licensing\");
                 string backup = Path.Combine(run.InstallFolder, "E:\\", "Keysight", "Backup\\licensing");
                 File.WriteAllText(marker, string.Empty);
                 Directory.CreateDirectory(Path.Combine(run.InstallFolder, @"E:\AlignDataStorage"));
-                Directory.CreateDirectory(Path.Combine(run.InstallFolder, @"C:\Program Files\Agilent\licensing\"));
-                File.WriteAllText(Path.Combine(run.InstallFolder, @"C:\Program Files\Agilent\licensing\", "new.lic"), "license");
+                Directory.CreateDirectory(licensing);
+                File.WriteAllText(Path.Combine(licensing, "new.lic"), "license");
                 Directory.CreateDirectory(backup);
                 File.WriteAllText(Path.Combine(backup, "old.lic"), "license");
 
+                // the image marker is deleted instead of backing up the licenses
                 Assert.Equal(0, run.Launch("/n", "/t:100:100:1"));
                 Assert.False(File.Exists(marker));
                 Assert.Equal(new[] { "old.lic" }, Directory.GetFiles(backup).Select(Path.GetFileName));
-                Assert.NotNull(run.LockOwner("Agilent.SA.xSA.exe", "SA"));
+                Process firstXsa = run.LockOwner("Agilent.SA.xSA.exe", "SA");
+                Assert.NotNull(firstXsa);
+
+                // a backup with the licensing folder's files, newer than it, is left as it is
+                File.Move(Path.Combine(backup, "old.lic"), Path.Combine(backup, "new.lic"));
+                Directory.SetLastWriteTime(licensing, DateTime.Now.AddHours(-2));
+                Directory.SetLastWriteTime(backup, DateTime.Now.AddHours(-1));
+                DateTime backupTime = Directory.GetLastWriteTime(backup);
+                Assert.Equal(0, run.Launch("/n", "/s", "/t:100:100:1"));
+                Assert.Equal(new[] { "new.lic" }, Directory.GetFiles(backup).Select(Path.GetFileName));
+                Assert.Equal(backupTime, Directory.GetLastWriteTime(backup));
+                Process secondXsa = run.LockOwner("Agilent.SA.xSA.exe", "SA");
+                Assert.NotNull(secondXsa);
+                Assert.NotEqual(firstXsa.Id, secondXsa.Id);
             }
         }
 

@@ -165,7 +165,6 @@ namespace LaunchXSA.Tests
             startInfo.WorkingDirectory = InstallFolder;
             startInfo.EnvironmentVariables["HOME"] = Home;
             startInfo.EnvironmentVariables["TMPDIR"] = Temp;
-            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             _windowsBefore = Xdotool("search --onlyvisible --name .").Split('\n');
             Process.Start(startInfo).Dispose();
             return exitCode;
