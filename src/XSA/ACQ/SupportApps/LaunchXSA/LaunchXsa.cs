@@ -390,7 +390,8 @@ namespace Agilent.SA.Utility
                         ReportDebugStatus( "showing Status Form", TraceLevel.Info, TraceLevel.Verbose);
 
                         _statusForm = new LaunchXsaStatusForm("Initializing pre-launch checks ...", _launcherArgs.ShowCpuStats);
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(ThreadedCheckAndLaunch), new object[] { args,
+                        // the checks start once the form is loaded, so that their thread invokes it
+                        _statusForm.Load += (sender, e) => ThreadPool.QueueUserWorkItem(new WaitCallback(ThreadedCheckAndLaunch), new object[] { args,
                         doAvMessage, doAppConfig, _launcherArgs.ProcessConfigurations});
                         Application.Run(_statusForm);
                     }
