@@ -21,7 +21,7 @@ namespace Agilent.SA.Utility
         private const int _timerInitFire = 100;
         private const int _timerPeriod = 1000;
         private System.Threading.Timer _timer;
-        private static int _onTimerCounter;
+        private int _onTimerCounter;
         static int _CpuUsageQueryFailureCounter;
 
         public CpuBusyHistory()
@@ -73,8 +73,9 @@ namespace Agilent.SA.Utility
                         _CpuUsageQueryFailureCounter = 0;
                     }
                 }
-                if (_CpuUsageQueryFailureCounter > 3)
+                if (_CpuUsageQueryFailureCounter > 3 && _timer != null)
                 {
+                    _CpuUsageQueryFailureCounter = 0;
                     _timer.Dispose();
                     _timer = null;
                     MessageLogger.Instance.Publish("CpuBusyHistory timer is stopped.", EventLogEntryType.Warning);
@@ -170,6 +171,7 @@ namespace Agilent.SA.Utility
                         {
                             this._cpuBusyHistory.RemoveAt(0);
                         }
+                        this._maxCpuBusyValid = false;
                         this._cumulativeCpuBusy = 0;
                         foreach (float cpuBusy in this._cpuBusyHistory)
                         {
@@ -208,6 +210,7 @@ namespace Agilent.SA.Utility
             if (_timer != null)
             {
                 _timer.Change(-1, -1);
+                _timer.Dispose();
                 _timer = null;
             }
         }

@@ -57,7 +57,7 @@ namespace LaunchXSA.Tests
         }
 
         [Fact]
-        public void LicenseBackupIsSkippedForAnImageMarkerAndKeptWhenUpToDate()
+        public void LicenseBackupIsSkippedForAnImageMarkerKeptWhenUpToDateAndNeverStopsTheLaunch()
         {
             using (LauncherRun run = new LauncherRun())
             {
@@ -90,6 +90,14 @@ namespace LaunchXSA.Tests
                 Process secondXsa = run.LockOwner("Agilent.SA.xSA.exe", "SA");
                 Assert.NotNull(secondXsa);
                 Assert.NotEqual(firstXsa.Id, secondXsa.Id);
+
+                // a backup that lacks a license is made anew; where that fails (Mono sets no access rules), the launch goes on
+                File.WriteAllText(Path.Combine(licensing, "added.lic"), "license");
+                Assert.Equal(0, run.Launch("/n", "/s", "/t:100:100:1"));
+                Assert.Contains("LaunchXSA.BackupLicenseFiles(): System.PlatformNotSupportedException", run.Log);
+                Process thirdXsa = run.LockOwner("Agilent.SA.xSA.exe", "SA");
+                Assert.NotNull(thirdXsa);
+                Assert.NotEqual(secondXsa.Id, thirdXsa.Id);
             }
         }
 

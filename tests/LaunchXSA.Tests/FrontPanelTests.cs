@@ -68,9 +68,10 @@ namespace LaunchXSA.Tests
         }
 
         [Theory]
-        [InlineData(0, true)]
-        [InlineData(1, false)]
-        public void LedPinMapIsAddedToA6UPanelWithoutTheFlag(byte extra, bool updated)
+        [InlineData(0, true, "/n")]
+        [InlineData(0, true, "/q /n")]     // no status form
+        [InlineData(1, false, "/n")]
+        public void LedPinMapIsAddedToA6UPanelWithoutTheFlag(byte extra, bool updated, string options)
         {
             byte[] header = new byte[62];
             Encoding.ASCII.GetBytes("SASSI 6U FP").CopyTo(header, 32);
@@ -79,7 +80,7 @@ namespace LaunchXSA.Tests
 
             using (LauncherRun run = PanelRun("N9041B", panelState))
             {
-                Assert.Equal(0, run.Launch("/n", "/t:100:100:1"));
+                Assert.Equal(0, run.Launch((options + " /t:100:100:1").Split(' ')));
                 string state = File.ReadAllText(run.PanelStateFile);
                 if (updated)
                 {

@@ -477,7 +477,14 @@ namespace Agilent.SA.Utility {
                 _warningActionInProcess = true;
                 System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
-                        _onWarningActionClick(OnUpdateWarningActionStatus);
+                        try
+                        {
+                            _onWarningActionClick(OnUpdateWarningActionStatus);
+                        }
+                        catch (Exception ex)
+                        {
+                            OnUpdateWarningActionStatus(true, ex.Message);
+                        }
                     }
                 );
             }

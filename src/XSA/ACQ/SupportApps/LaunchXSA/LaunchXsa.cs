@@ -139,7 +139,8 @@ namespace Agilent.SA.Utility
                     if (parms.Length > 0)
                     {
                         int n = _waitForCpuBusyAvgThreshold;
-                        int.TryParse(parms[0], out n);
+                        if (!int.TryParse(parms[0], out n))
+                            n = _waitForCpuBusyAvgThreshold;
                         _waitForCpuBusyAvgThreshold = n;
 
                         if (_waitForCpuBusyAvgThreshold < 2)
@@ -148,7 +149,8 @@ namespace Agilent.SA.Utility
                     if (parms.Length > 1)
                     {
                         int n = _waitForCpuBusyMaxThreshold;
-                        int.TryParse(parms[1], out n);
+                        if (!int.TryParse(parms[1], out n))
+                            n = _waitForCpuBusyMaxThreshold;
                         _waitForCpuBusyMaxThreshold = n;
 
                         if (_waitForCpuBusyMaxThreshold < 2)
@@ -157,7 +159,8 @@ namespace Agilent.SA.Utility
                     if (parms.Length > 2)
                     {
                         int n = _cpuHistorySeconds;
-                        int.TryParse(parms[2], out n);
+                        if (!int.TryParse(parms[2], out n))
+                            n = _cpuHistorySeconds;
                         _cpuHistorySeconds = n;
 
                         if (_cpuHistorySeconds < 1) _cpuHistorySeconds = 1;
@@ -732,7 +735,8 @@ namespace Agilent.SA.Utility
                             {
                                 if (hdr.name.Contains("6U") && (hdr.extra & LaunchXsa.HyraxLedPinmapFlag) == 0) // flag bit not set
                                 {
-                                    _statusForm.SetStatusText("Updating front panel pinmap ...");
+                                    if (_statusForm != null)
+                                        _statusForm.SetStatusText("Updating front panel pinmap ...");
                                     if (!FrontPanelUpdateLedPinmap(hdr))
                                         MessageLogger.Instance.Publish("Error updating front panel LED pinmaps", EventLogEntryType.Error);
                                 }
@@ -1119,7 +1123,7 @@ namespace Agilent.SA.Utility
                     if (atp.Open())
                     {
                         atp.Close();
-                        return true;
+                        return ret;
                     }
                 }
                 else
@@ -1231,6 +1235,7 @@ namespace Agilent.SA.Utility
             if (!fp.WritePinMap(pinMap, pinMap.Length))
             {
                 MessageLogger.Instance.Publish("Front Panel Pinmap Update: Could not write additional pinmap entries for LEDs", EventLogEntryType.Error);
+                fp.Close();
                 return false;
             }
 
@@ -1238,6 +1243,7 @@ namespace Agilent.SA.Utility
             if (!fp.SaveConfigSection(SaveSection.SaveSection_Pinmap))
             {
                 MessageLogger.Instance.Publish("Front Panel Pinmap Update: could not save pinmap entries to flash", EventLogEntryType.Error);
+                fp.Close();
                 return false;
             }
 
@@ -1254,6 +1260,7 @@ namespace Agilent.SA.Utility
             if (!fp.Reset())
             {
                 MessageLogger.Instance.Publish("Front Panel Pinmap Update: could not reset front panel", EventLogEntryType.Error);
+                fp.Close();
                 return false;
             }
 
@@ -1423,7 +1430,7 @@ namespace Agilent.SA.Utility
                         System.IO.File.Copy(System.IO.Path.Combine(licDir, fileName), System.IO.Path.Combine(physicalDataDriveIdentifier, fileName), true);
                     }
                 }
-                catch (IOException ex)
+                catch (Exception ex)
                 {
                     success = false;
                     MessageLogger.Instance.PublishException("LaunchXSA.BackupLicenseFiles()",ex);
