@@ -54,16 +54,16 @@ namespace Keysight.FrontPanel
     {
         public UInt16 hardwareId;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 12)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)HdrFieldSize.PART_NUMBER_SIZE)]
         public String partNumber;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 12)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)HdrFieldSize.SERIAL_NUMBER_SIZE)]
         public String serialNumber;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)HdrFieldSize.PIC_MATL_HW_REV_SIZE)]
         public String picMatlHwRev;
 
         public Byte ofRevision;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 26)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)HdrFieldSize.NAME_SIZE)]
         public String name;
 
         public UInt16 optionFlags;
