@@ -459,8 +459,8 @@ namespace Agilent.SA.Utility
             ///////////////////////////////////////////////////////
             // check single instance flag for application and all configured processes
             // Load PhysicsImplementation from InstalledConfig.xml, if not available or empty set to null
-            string registryKeyName = "InstalledConfig.xml";
-            string RequestedImplementationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string installedConfigFileName = "InstalledConfig.xml";
+            string exeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             PhysicsImplementationEnum? desiredImpl = null;
             PhysicsImplementationEnum phImpl = 0;
 
@@ -468,7 +468,7 @@ namespace Agilent.SA.Utility
             try
             {
                 bool parseSuccess = false;
-                installedConfigFile.Load(Path.Combine(RequestedImplementationPath, registryKeyName));
+                installedConfigFile.Load(Path.Combine(exeFolder, installedConfigFileName));
                 XmlNode PhysicsImplNode = installedConfigFile.DocumentElement.SelectSingleNode("PhysicsImpl");
 
                 parseSuccess = Enum.TryParse(PhysicsImplNode.InnerText, true, out phImpl);
@@ -725,11 +725,11 @@ namespace Agilent.SA.Utility
                             _statusForm.SetStatusText("Checking for front panel pinmap updates ...");
                         try
                         {
-                            SASSIFrontPanel atp = new SASSIFrontPanel();
-                            atp.Open();
+                            SASSIFrontPanel fp = new SASSIFrontPanel();
+                            fp.Open();
                             Hdr hdr = new Hdr();
-                            bool readSuccess = atp.ReadHeader(ref hdr);
-                            atp.Close();
+                            bool readSuccess = fp.ReadHeader(ref hdr);
+                            fp.Close();
 
                             if (readSuccess)
                             {
@@ -935,26 +935,26 @@ namespace Agilent.SA.Utility
 
         private static bool switchToBootloaderMode()
         {
-            SASSIFrontPanel atp = new SASSIFrontPanel();
+            SASSIFrontPanel fp = new SASSIFrontPanel();
 
-            FpMode mode = atp.GetMode();
+            FpMode mode = fp.GetMode();
             if (mode != FpMode.MODE_BOOT)
             {
                 //open ftp and check which mode it is in
-                if (!atp.Open())
+                if (!fp.Open())
                 {
                     return false;
                 }
 
                 //send the start bootloader command
-                if (!atp.StartBootloader())
+                if (!fp.StartBootloader())
                 {
                     //go to close the FP and return the error
-                    return atp.Close() && false;
+                    return fp.Close() && false;
                 }
 
                 //need to close the connection now that we are sending the fp away
-                if (!atp.Close())
+                if (!fp.Close())
                 {
                     return false;
                 }
@@ -962,7 +962,7 @@ namespace Agilent.SA.Utility
                 //give it some time to switch modes
                 for (int i = 0; i < LaunchXsa.Default_waitForCpuBusyMaxThreshold; i++)
                 {
-                    mode = atp.GetMode();
+                    mode = fp.GetMode();
                     if (mode == FpMode.MODE_BOOT)
                     {
                         break;
@@ -984,25 +984,25 @@ namespace Agilent.SA.Utility
 
         private static bool switchToNormalMode()
         {
-            SASSIFrontPanel atp = new SASSIFrontPanel();
-            FpMode mode = atp.GetMode();
+            SASSIFrontPanel fp = new SASSIFrontPanel();
+            FpMode mode = fp.GetMode();
             if (mode != FpMode.MODE_NORMAL)
             {
                 //open ftp and check which mode it is in
-                if (!atp.OpenBootloader())
+                if (!fp.OpenBootloader())
                 {
                     return false;
                 }
 
                 //send the boot reset command
-                if (!atp.BootReset())
+                if (!fp.BootReset())
                 {
                     //go to close the FP and return the error
-                    return atp.Close() && false;
+                    return fp.Close() && false;
                 }
 
                 //need to close the connection now that we are sending the fp away
-                if (!atp.Close())
+                if (!fp.Close())
                 {
                     return false;
                 }
@@ -1010,7 +1010,7 @@ namespace Agilent.SA.Utility
                 //give it some time to switch modes
                 for (int i = 0; i < LaunchXsa.Default_waitForCpuBusyMaxThreshold; i++)
                 {
-                    mode = atp.GetMode();
+                    mode = fp.GetMode();
                     if (mode == FpMode.MODE_NORMAL)
                     {
                         break;
@@ -1030,7 +1030,7 @@ namespace Agilent.SA.Utility
         {
             //turn off restart flag
             bool ret = false;
-            SASSIFrontPanel atp = new SASSIFrontPanel();
+            SASSIFrontPanel fp = new SASSIFrontPanel();
 
             if (File.Exists(file))
             {
@@ -1046,7 +1046,7 @@ namespace Agilent.SA.Utility
                 }
 
                 //check to see if fp is in bootloader mode
-                FpMode mode = atp.GetMode();
+                FpMode mode = fp.GetMode();
                 if (mode == FpMode.MODE_NORMAL)
                 {
                     if (_statusForm != null)
@@ -1054,18 +1054,18 @@ namespace Agilent.SA.Utility
                     ret = switchToBootloaderMode();
                     if (!ret)
                         return false;
-                    mode = atp.GetMode();
+                    mode = fp.GetMode();
                 }
 
                 //if bootloader is ready to accept image, perform the update
                 if (mode == FpMode.MODE_BOOT && fileBytes != null)
                 {
                     //open the boot loader.  It doesn't seem to need to be closed, but definitely needs to be opened to get committed.
-                    ret = atp.OpenBootloader();
+                    ret = fp.OpenBootloader();
 
                     BootloaderInformation info = new BootloaderInformation();
                     info.FirmwareImageSize = 0;
-                    if (atp.BootGetFirmwareInformation(ref info))
+                    if (fp.BootGetFirmwareInformation(ref info))
                     {
                         byte[] firmware = new Byte[info.FirmwareImageSize];
                         for (int i = 0; i < info.FirmwareImageSize; i++)
@@ -1084,12 +1084,12 @@ namespace Agilent.SA.Utility
                         }
 
                         // code to attach to event and report progress
-                        atp.DownloadProgressChange += new Action<int, int>(fp_DownloadProgressChange);
+                        fp.DownloadProgressChange += new Action<int, int>(fp_DownloadProgressChange);
 
-                        ret = atp.BootUpdateFirmware(firmware, info.FirmwareImageSize);
+                        ret = fp.BootUpdateFirmware(firmware, info.FirmwareImageSize);
 
                         //reset so we can continue on our way in fastboot.
-                        atp.BootReset();
+                        fp.BootReset();
                         if (ret)
                         {
                             if (_statusForm != null)
@@ -1110,7 +1110,7 @@ namespace Agilent.SA.Utility
                     ret = false;
                 }
 
-                atp.Close();
+                fp.Close();
 
 
                 if (_statusForm != null)
@@ -1120,9 +1120,9 @@ namespace Agilent.SA.Utility
                 if (switchToNormalMode())
                 {
                     //openning should trigger the front panel to start rebooting
-                    if (atp.Open())
+                    if (fp.Open())
                     {
-                        atp.Close();
+                        fp.Close();
                         return ret;
                     }
                 }
@@ -1151,8 +1151,8 @@ namespace Agilent.SA.Utility
 
             if (fullUpdateFilePath != "")
             {
-                string updateVersion = Path.GetFileName(fullUpdateFilePath);
-                Match match = regex.Match(updateVersion);
+                string updateFileName = Path.GetFileName(fullUpdateFilePath);
+                Match match = regex.Match(updateFileName);
                 if (match.Success)
                 {
                     int updateVersionMajorNumber = int.Parse(match.Groups["major"].ToString());
@@ -1169,13 +1169,13 @@ namespace Agilent.SA.Utility
         private static System.Version FrontPanelGetCurrentVersion()
         {
             System.Version version = new System.Version(0, 0); ;
-            SASSIFrontPanel atp = new SASSIFrontPanel();
+            SASSIFrontPanel fp = new SASSIFrontPanel();
             try
             {
                 FirmwareInformation info = new FirmwareInformation();
 
-                bool OpenSuccess = atp.Open();
-                if (OpenSuccess && atp.GetFirmwareInformation(ref info))
+                bool OpenSuccess = fp.Open();
+                if (OpenSuccess && fp.GetFirmwareInformation(ref info))
                 {
                     version = new System.Version(info.VersionMajor, info.VersionMinor);
                 }
@@ -1186,7 +1186,7 @@ namespace Agilent.SA.Utility
             }
             finally
             {
-                atp.Close();
+                fp.Close();
             }
 
             return version;
@@ -1359,7 +1359,7 @@ namespace Agilent.SA.Utility
             string licDir = @"C:\Program Files\Agilent\licensing\";
 
             //search for the physical data drive first. if not found return immediately.
-            String physicalDataDriveIdentifier = string.Empty;
+            String backupLicDir = string.Empty;
             if (!System.IO.Directory.Exists(@"E:\AlignDataStorage"))
             {
                 return false;
@@ -1368,27 +1368,27 @@ namespace Agilent.SA.Utility
             string agilentLic = Path.Combine("E:\\", "Agilent", "Backup\\licensing");
 
             if (Directory.Exists(keysightLic))
-                physicalDataDriveIdentifier = keysightLic;
+                backupLicDir = keysightLic;
             else if (Directory.Exists(agilentLic))
-                physicalDataDriveIdentifier = agilentLic;
+                backupLicDir = agilentLic;
             else
-                physicalDataDriveIdentifier = keysightLic;
+                backupLicDir = keysightLic;
 
-            bool needToUpdate = false;
-            if (System.IO.Directory.Exists(physicalDataDriveIdentifier))
+            bool backupUpToDate = false;
+            if (System.IO.Directory.Exists(backupLicDir))
             {
                 // get the last updated time. 
       
                 DateTime copyTime = System.IO.Directory.GetLastWriteTime(licDir);
-                DateTime backupTime = System.IO.Directory.GetLastWriteTime(physicalDataDriveIdentifier);
+                DateTime backupTime = System.IO.Directory.GetLastWriteTime(backupLicDir);
 
                 // compare the timestamp and then file to file.
-                if (copyTime > backupTime || CheckMissingFile(licDir, physicalDataDriveIdentifier))
+                if (copyTime > backupTime || CheckMissingFile(licDir, backupLicDir))
                 {
                     // delete the directory, there is a problem with the timestamp or the file list does not match.
                     try
                     {
-                        Directory.Delete(physicalDataDriveIdentifier, true);
+                        Directory.Delete(backupLicDir, true);
                     }
                     catch(Exception ex)
                     {
@@ -1402,19 +1402,19 @@ namespace Agilent.SA.Utility
                 }
                 else
                 {
-                    needToUpdate = true;  // we matched.
+                    backupUpToDate = true;  // we matched.
                 }
                 
             }
-            if (!needToUpdate)
+            if (!backupUpToDate)
             {
                 // create directory & set directory permissions
                 try
                 {
-                    System.IO.Directory.CreateDirectory(physicalDataDriveIdentifier);
+                    System.IO.Directory.CreateDirectory(backupLicDir);
 
                     // get the general purpose directory security
-                    DirectoryInfo dirInfo = new DirectoryInfo(physicalDataDriveIdentifier);
+                    DirectoryInfo dirInfo = new DirectoryInfo(backupLicDir);
                     dirInfo.Attributes &= ~FileAttributes.ReadOnly;
                     DirectorySecurity dsec = dirInfo.GetAccessControl();
                     dsec.AddAccessRule(new FileSystemAccessRule("everyone", FileSystemRights.FullControl, InheritanceFlags.ObjectInherit |
@@ -1427,7 +1427,7 @@ namespace Agilent.SA.Utility
                     foreach (String file in licFiles)
                     {
                         string fileName = System.IO.Path.GetFileName(file);
-                        System.IO.File.Copy(System.IO.Path.Combine(licDir, fileName), System.IO.Path.Combine(physicalDataDriveIdentifier, fileName), true);
+                        System.IO.File.Copy(System.IO.Path.Combine(licDir, fileName), System.IO.Path.Combine(backupLicDir, fileName), true);
                     }
                 }
                 catch (Exception ex)
