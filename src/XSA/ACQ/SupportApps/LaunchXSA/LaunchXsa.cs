@@ -164,7 +164,7 @@ namespace Agilent.SA.Utility
                         _cpuHistorySeconds = n;
 
                         if (_cpuHistorySeconds < 1) _cpuHistorySeconds = 1;
-                        if (_cpuHistorySeconds > Default_waitForCpuBusyMaxThreshold) _cpuHistorySeconds = Default_waitForCpuBusyMaxThreshold;
+                        if (_cpuHistorySeconds > 10) _cpuHistorySeconds = 10;
                     }
                     return true;
                 }
@@ -851,7 +851,7 @@ namespace Agilent.SA.Utility
                         if (_launcherArgs.Simulate)
                         {
                             // wait a little to simulate lodctr.exe
-                            for (int i = 0; i < Default_waitForCpuBusyMaxThreshold; i++)
+                            for (int i = 0; i < 10; i++)
                             {
                                 updateStatus(false, string.Format("Running '{0} {1}' {2}", cmdPath, psi.Arguments, dots));
                                 dots += ".";
@@ -960,7 +960,7 @@ namespace Agilent.SA.Utility
                 }
 
                 //give it some time to switch modes
-                for (int i = 0; i < LaunchXsa.Default_waitForCpuBusyMaxThreshold; i++)
+                for (int i = 0; i < 10; i++)
                 {
                     mode = fp.GetMode();
                     if (mode == FpMode.MODE_BOOT)
@@ -1008,7 +1008,7 @@ namespace Agilent.SA.Utility
                 }
 
                 //give it some time to switch modes
-                for (int i = 0; i < LaunchXsa.Default_waitForCpuBusyMaxThreshold; i++)
+                for (int i = 0; i < 10; i++)
                 {
                     mode = fp.GetMode();
                     if (mode == FpMode.MODE_NORMAL)
@@ -1076,7 +1076,7 @@ namespace Agilent.SA.Utility
                                 firmware[i] = 0xFF;
                         }
 
-                        for (int i = LaunchXsa.Default_waitForCpuBusyMaxThreshold; i > 0; i--)
+                        for (int i = 10; i > 0; i--)
                         {
                             if (_statusForm != null)
                                 _statusForm.SetStatusText("Waiting for USB to settle - " + i);
