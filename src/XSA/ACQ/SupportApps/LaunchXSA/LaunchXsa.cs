@@ -658,7 +658,7 @@ namespace Agilent.SA.Utility
                     Environment.NewLine + report;
 
                 TraceLevel traceLevel = TraceLevel.Verbose;
-                if (elapsedTime.TotalMinutes > ((double)2*MaxCpuWaitMinutes) / 3.0) // 2/3rds of max time; make this stand out in profile
+                if (elapsedTime.TotalMinutes > (2 * MaxCpuWaitMinutes) / 3.0) // 2/3rds of max time; make this stand out in profile
                     traceLevel = TraceLevel.Warning;
                 else if (elapsedTime.TotalMinutes > MaxCpuWaitMinutes / 3.0) // 1/3rds of max time; make this stand out in profile
                     traceLevel = TraceLevel.Info;
@@ -810,7 +810,7 @@ namespace Agilent.SA.Utility
             if (_statusForm != null)
                 _statusForm.SetStatusText("Verifying My Documents setup ...");
 
-            bool bAppsChanged = _launcherUtils.CopyMasterToMyDocuments(Path.Combine(Application.StartupPath, "My Documents Master"), -1);
+            _launcherUtils.CopyMasterToMyDocuments(Path.Combine(Application.StartupPath, "My Documents Master"), -1);
 
             if (pendingChgCfgApp)
             {
@@ -1168,7 +1168,7 @@ namespace Agilent.SA.Utility
 
         private static System.Version FrontPanelGetCurrentVersion()
         {
-            System.Version version = new System.Version(0, 0); ;
+            System.Version version = new System.Version(0, 0);
             SASSIFrontPanel fp = new SASSIFrontPanel();
             try
             {
@@ -1195,7 +1195,6 @@ namespace Agilent.SA.Utility
         private static string FrontPanelGetUpdateFile()
         {
             string path = System.Environment.CurrentDirectory;
-            string fpFwPath = System.Environment.CurrentDirectory;
             string appFP = System.IO.Path.Combine(path, "..", "FrontPanel");
             string[] fileNames = null;
             try
