@@ -22,7 +22,7 @@ namespace Agilent.SA.Utility
         private CheckBox _doNotShowAgainChkBox;
         private Button _continueButton;
         private KeyboardListener _keyboardListener;
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer _foregroundTimer;
         private TableLayoutPanel _tableLayoutPanel;
         private System.ComponentModel.IContainer components;
         #endregion 
@@ -133,7 +133,7 @@ namespace Agilent.SA.Utility
                 _keyboardListener = new KeyboardListener();
                 if (_keyboardListener != null)
                 {
-                    _keyboardListener.KeyDownEventHandler += new EventHandler(OnFPKeysDown); ;
+                    _keyboardListener.KeyDownEventHandler += new EventHandler(OnFPKeysDown);
                 }
                 msgLabel.Text = string.Format(msgLabel.Text, appName);
                 instructionLabel.Text = string.Format(instructionLabel.Text, appName);
@@ -214,15 +214,15 @@ namespace Agilent.SA.Utility
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.timer1 = new System.Windows.Forms.Timer(this.components);
+            this._foregroundTimer = new System.Windows.Forms.Timer(this.components);
             this._tableLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
             this.SuspendLayout();
             // 
-            // timer1
+            // _foregroundTimer
             // 
-            this.timer1.Enabled = true;
-            this.timer1.Interval = 10000;
-            this.timer1.Tick += new System.EventHandler(this.OnTimerTick);
+            this._foregroundTimer.Enabled = true;
+            this._foregroundTimer.Interval = 10000;
+            this._foregroundTimer.Tick += new System.EventHandler(this.OnTimerTick);
             // 
             // _tableLayoutPanel
             // 
@@ -298,9 +298,9 @@ namespace Agilent.SA.Utility
         {
             try
             {
-                this.timer1.Enabled = false;
+                this._foregroundTimer.Enabled = false;
                 BringToForeground();
-                this.timer1.Enabled = true;
+                this._foregroundTimer.Enabled = true;
             }
             catch (Exception ex)
             {   // An error is a error no matter the level, so report it.
