@@ -9,7 +9,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Jobs 10 to 13: application configuration, license backup, My Documents and logging. Under Mono the
+    /// Application configuration, license backup, My Documents and logging. Under Mono the
     /// Windows paths LaunchXSA names (C:\..., E:\...) are entries of those literal names in the exe's folder.
     /// </summary>
     public class ApplicationConfigTests

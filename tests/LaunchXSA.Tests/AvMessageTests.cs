@@ -10,7 +10,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 7: the anti-virus message.
+    /// The anti-virus message.
     /// </summary>
     public class AvMessageTests
     {

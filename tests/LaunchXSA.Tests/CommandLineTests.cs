@@ -6,7 +6,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 2: the command line.
+    /// The command line.
     /// </summary>
     public class CommandLineTests
     {

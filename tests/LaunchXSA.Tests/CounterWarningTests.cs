@@ -10,7 +10,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 6: the performance-counter warning and its "Fix Counters" action. Mono's counter always reads,
+    /// The performance-counter warning and its "Fix Counters" action. Mono's counter always reads,
     /// so the form and the action are joined here as CheckRequirementsAndLaunch joins them.
     /// </summary>
     public class CounterWarningTests

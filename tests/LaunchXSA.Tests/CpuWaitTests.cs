@@ -9,7 +9,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 5: the wait for the CPU load to drop.
+    /// The wait for the CPU load to drop.
     /// </summary>
     public class CpuWaitTests
     {

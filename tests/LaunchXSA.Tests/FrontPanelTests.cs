@@ -7,7 +7,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9: the front panel's firmware update and LED pin map, through the sassifp.dll stand-in.
+    /// The front panel's firmware update and LED pin map, through the sassifp.dll stand-in.
     /// </summary>
     public class FrontPanelTests
     {

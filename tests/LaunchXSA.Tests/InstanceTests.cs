@@ -6,7 +6,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 3: the instance rules.
+    /// The instance rules.
     /// </summary>
     public class InstanceTests
     {

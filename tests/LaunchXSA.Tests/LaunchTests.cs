@@ -3,7 +3,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 1: a launch starts one xSA per startup configuration not yet running, and ends by itself.
+    /// A launch starts one xSA per startup configuration not yet running, and ends by itself.
     /// </summary>
     public class LaunchTests
     {

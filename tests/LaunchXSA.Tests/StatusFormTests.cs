@@ -6,7 +6,7 @@ using Xunit;
 namespace LaunchXSA.Tests
 {
     /// <summary>
-    /// Job 4: the status form.
+    /// The status form.
     /// </summary>
     public class StatusFormTests
     {
